@@ -203,7 +203,7 @@ namespace ShadowGuilds
                 y += 36;
 
                 // Disband (leader only)
-                if (g.MyRole == (int)GuildRoleLevel.Leader)
+                if (g.MyRole == (int)GuildRoleLevel.Founder)
                 {
                     // Placed on the row of the Leave button: y has already moved on by 36, so y -
                     // 36 goes back to that row.
@@ -278,7 +278,7 @@ namespace ShadowGuilds
                         ElementBounds.Fixed(w - pad - 140, y - 2, 60, 20));
                 }
 
-                if (g.MyRole == (int)GuildRoleLevel.Leader && !isMe)
+                if (g.MyRole == (int)GuildRoleLevel.Founder && !isMe)
                 {
                     string mUid = member.Uid;
                     string mName = member.Name;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using ProtoBuf;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
 
@@ -30,6 +31,7 @@ namespace ShadowGuilds
 
     // ── Invite ──────────────────────────────────────────────────
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class GuildInvite
     {
         public int GuildId { get; set; }

@@ -205,6 +205,7 @@ namespace ShadowGuilds
                 {
                     // The joiner is left out because they already got the success reply.
                     BroadcastToGuild(guild.Id, $"{player.PlayerName} joined {guild.Name}!", player.PlayerUID);
+                    BroadcastToGuildRefresh(guild.Id);
                 }
             }
         }
@@ -227,6 +228,7 @@ namespace ShadowGuilds
                 SendGuildState(player);
                 if (guild != null)
                     BroadcastToGuild(guild.Id, $"{player.PlayerName} left the guild.");
+                if (guild != null) BroadcastToGuildRefresh(guild.Id);
             }
         }
 
@@ -241,6 +243,7 @@ namespace ShadowGuilds
                 var guild = _manager.GetGuildByPlayer(player.PlayerUID);
                 if (guild != null)
                     BroadcastToGuild(guild.Id, msg);
+                if (guild != null) BroadcastToGuildRefresh(guild.Id);
 
                 var kicked = _sapi.World.PlayerByUid(pkt.TargetUid) as IServerPlayer;
                 if (kicked != null)

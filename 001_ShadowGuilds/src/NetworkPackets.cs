@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using ProtoBuf;
 using Vintagestory.API.Common;
 
 namespace ShadowGuilds
@@ -6,39 +7,46 @@ namespace ShadowGuilds
     // ── Network packets ──────────────────────────────────────────────
     // These are serializable classes sent between client and server.
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class PacketCreateGuild
     {
         public string Name { get; set; } = "";
         public string Tag { get; set; } = "";
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class PacketSendInvite
     {
         public string TargetUid { get; set; } = "";
         public string TargetName { get; set; } = "";
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class PacketAcceptInvite
     {
         public int GuildId { get; set; }
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class PacketDeclineInvite
     {
         public int GuildId { get; set; }
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class PacketLeaveGuild { }
 
     /// <summary>
     /// TargetName is used to find the member when the uid does not match anyone in the guild.
     /// </summary>
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class PacketKickMember
     {
         public string TargetUid { get; set; } = "";
         public string TargetName { get; set; } = "";
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class PacketPromoteMember
     {
         public string TargetUid { get; set; } = "";
@@ -49,20 +57,24 @@ namespace ShadowGuilds
         public int NewRole { get; set; } // 0=Member, 1=Officer
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class PacketDisbandGuild { }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class PacketClaimChunk
     {
         public int ChunkX { get; set; }
         public int ChunkZ { get; set; }
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class PacketUnclaimChunk
     {
         public int ChunkX { get; set; }
         public int ChunkZ { get; set; }
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class PacketGuildChat
     {
         public string Message { get; set; } = "";
@@ -70,6 +82,7 @@ namespace ShadowGuilds
 
     // ── State push (server → client) ─────────────────────────────
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class PacketGuildState
     {
         /// <summary>
@@ -82,12 +95,14 @@ namespace ShadowGuilds
         public List<GuildInvite> Invites { get; set; } = new List<GuildInvite>();
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class PacketGuildMessage
     {
         public string Message { get; set; } = "";
         public bool IsError { get; set; }
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class PacketInviteNotification
     {
         public string InviterName { get; set; } = "";
@@ -100,6 +115,7 @@ namespace ShadowGuilds
 
     // ── DTOs ──────────────────────────────────────────────────────
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class GuildMemberDto
     {
         public string Uid { get; set; } = "";
@@ -110,12 +126,14 @@ namespace ShadowGuilds
         public int Role { get; set; }
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class GuildClaimDto
     {
         public int ChunkX { get; set; }
         public int ChunkZ { get; set; }
     }
 
+    [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
     public class GuildDto
     {
         public int Id { get; set; }
