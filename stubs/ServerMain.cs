@@ -201,10 +201,10 @@ namespace Vintagestory.Server
             => EntityPosFromSpawnPos(mapMiddleSpawnPos);
 
         /// <summary>
-        /// The middle of the block; with no y the player stands on the ground.
+        /// The middle of the block at the spawn's y, or at the ground's when it has none.
         /// </summary>
         private FuzzyEntityPos EntityPosFromSpawnPos(PlayerSpawnPos pos)
-            => new FuzzyEntityPos { X = pos.x + 0.5, Y = pos.y ?? TerrainHeight(pos.x, pos.z) + 1, Z = pos.z + 0.5 };
+            => new FuzzyEntityPos { X = pos.x + 0.5, Y = pos.y ?? TerrainHeight(pos.x, pos.z), Z = pos.z + 0.5 };
 
         // ---- terrain ----
 
