@@ -11,10 +11,10 @@ if (args.Length < 1)
 var server = new ServerMain(args[0]);
 if (args.Length > 1) server.Config["spawnRadius"] = int.Parse(args[1]);
 server.RegisterItem("game:gear-temporal");
-server.RegisterItem("game:bread-spelt");
+server.RegisterItem("game:bread");
 server.RegisterItem("game:flint");
-server.RegisterBlock("game:torch-basic-lit-up");
-server.RegisterBlock("game:cobblestone-granite");
+server.RegisterBlock("game:torch");
+server.RegisterBlock("game:cobblestone");
 
 var host = new HostCommands(server);
 server.Start(typeof(ShadowGuilds.GuildServerSystem).Assembly, typeof(WelteRix.WelteRix).Assembly);

@@ -2,6 +2,7 @@
 // and after each the new log lines and each player's new chat lines.
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.GameContent;
@@ -89,9 +90,8 @@ namespace Vintagestory.Server
         public void Click(string name, string label)
         {
             int nth = 1;
-            int hash = label.LastIndexOf(" #", StringComparison.Ordinal);
-            if (hash >= 0 && int.TryParse(label.Substring(hash + 2), out nth)) label = label.Substring(0, hash);
-            else nth = 1;
+            var numbered = Regex.Match(label, @"^(.*) #(\d+)$");
+            if (numbered.Success) (label, nth) = (numbered.Groups[1].Value, int.Parse(numbered.Groups[2].Value));
             var element = OpenComposers(name).SelectMany(c => c.Elements)
                 .Where(e => e.Kind == GuiElementKind.Button && e.Text == label || e.Kind == GuiElementKind.TitleBar && label == "X")
                 .Skip(nth - 1).FirstOrDefault()

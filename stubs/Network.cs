@@ -39,13 +39,13 @@ namespace Vintagestory.API.Common
         /// Decodes the packet and finds its handler; a type that this side did not register, or
         /// that has no handler here, fails.
         /// </summary>
-        protected (object message, Delegate handler) Unpack(Packet packet)
+        protected (object message, T handler) Unpack<T>(Packet packet) where T : Delegate
         {
             if (!types.TryGetValue(packet.Type, out var type))
                 throw new InvalidOperationException($"Channel {Name}: received message type {packet.Type}, which is not registered.");
             if (!handlers.TryGetValue(type, out var handler))
                 throw new InvalidOperationException($"Channel {Name}: no handler for message type {type.Name}.");
-            return (Serializer.NonGeneric.Deserialize(type, new MemoryStream(packet.Data)), handler);
+            return (Serializer.NonGeneric.Deserialize(type, new MemoryStream(packet.Data)), (T)handler);
         }
     }
 }
@@ -86,7 +86,7 @@ namespace Vintagestory.API.Server
 
         public IServerNetworkChannel SetMessageHandler<T>(Action<IServerPlayer, T> handler)
         {
-            handlers[typeof(T)] = handler;
+            handlers[typeof(T)] = (Action<IServerPlayer, object>)((player, message) => handler(player, (T)message));
             return this;
         }
 
@@ -98,8 +98,8 @@ namespace Vintagestory.API.Server
 
         internal void Receive(ServerPlayer from, Packet packet)
         {
-            var (message, handler) = Unpack(packet);
-            handler.DynamicInvoke(from, message);
+            var (message, handler) = Unpack<Action<IServerPlayer, object>>(packet);
+            handler(from, message);
         }
     }
 }
@@ -126,7 +126,7 @@ namespace Vintagestory.API.Client
 
         public IClientNetworkChannel SetMessageHandler<T>(Action<T> handler)
         {
-            handlers[typeof(T)] = handler;
+            handlers[typeof(T)] = (Action<object>)(message => handler((T)message));
             return this;
         }
 
@@ -138,8 +138,8 @@ namespace Vintagestory.API.Client
 
         internal void Receive(Packet packet)
         {
-            var (message, handler) = Unpack(packet);
-            handler.DynamicInvoke(message);
+            var (message, handler) = Unpack<Action<object>>(packet);
+            handler(message);
         }
     }
 }

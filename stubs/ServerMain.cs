@@ -25,6 +25,7 @@ namespace Vintagestory.Server
 
         public string DataBasePath { get; }
         public string CurrentWorldName { get; }
+        // The server is its own world and world manager.
         public ServerMain Server => this;
         public ServerMain World => this;
         public ServerMain WorldManager => this;
@@ -201,10 +202,10 @@ namespace Vintagestory.Server
             => EntityPosFromSpawnPos(mapMiddleSpawnPos);
 
         /// <summary>
-        /// The middle of the block at the spawn's y, or at the ground's when it has none.
+        /// The middle of the block at the spawn's y; with no y the player stands on the ground.
         /// </summary>
         private FuzzyEntityPos EntityPosFromSpawnPos(PlayerSpawnPos pos)
-            => new FuzzyEntityPos { X = pos.x + 0.5, Y = pos.y ?? TerrainHeight(pos.x, pos.z), Z = pos.z + 0.5 };
+            => new FuzzyEntityPos { X = pos.x + 0.5, Y = pos.y ?? TerrainHeight(pos.x, pos.z) + 1, Z = pos.z + 0.5 };
 
         // ---- terrain ----
 

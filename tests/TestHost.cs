@@ -41,7 +41,7 @@ namespace Tests
             Server.Config["spawnRadius"] = spawnRadius;
             Server.RegisterItem("game:gear-temporal");
             Server.RegisterItem("game:flint");
-            Server.RegisterBlock("game:torch-basic-lit-up");
+            Server.RegisterBlock("game:torch");
             commands = new HostCommands(Server);
             Server.Start(typeof(GuildServerSystem).Assembly, typeof(WelteRix.WelteRix).Assembly);
             running = true;

@@ -54,14 +54,14 @@ namespace Tests
         public void NewPlayerGetsItemsAndRespawnGetsRespawnItemsOncePerTimeout()
         {
             using var host = new TestHost(@"{ ""StartingInventory"": { ""Enabled"": true, ""Settings"": {
-                ""Items"": [ { ""Code"": ""game:gear-temporal"", ""Number"": 2 }, { ""Code"": ""torch-basic-lit-up"", ""Number"": 4 },
+                ""Items"": [ { ""Code"": ""game:gear-temporal"", ""Number"": 2 }, { ""Code"": ""torch"", ""Number"": 4 },
                              { ""Code"": ""game:no-such-thing"", ""Number"": 1 } ],
                 ""GiveOnRespawn"": true, ""RespawnItems"": [ { ""Code"": ""game:flint"", ""Number"": 3 } ], ""RespawnItemTimeout"": 1 } } }");
             Assert.Contains("Failed to find block or item that matches code: game:no-such-thing.", host.Log());
-            Assert.Contains("alice holds: 2x game:gear-temporal, 4x game:torch-basic-lit-up", host.Run("join alice", "inv alice"));
+            Assert.Contains("alice holds: 2x game:gear-temporal, 4x game:torch", host.Run("join alice", "inv alice"));
 
             host.Run("die alice", "respawn alice", "die alice", "respawn alice");
-            Assert.Equal("2x game:gear-temporal, 4x game:torch-basic-lit-up, 3x game:flint", string.Join(", ", host.Player("alice").Inventory));
+            Assert.Equal("2x game:gear-temporal, 4x game:torch, 3x game:flint", string.Join(", ", host.Player("alice").Inventory));
             host.Run("wait 1.2", "die alice", "respawn alice");
             Assert.Equal("2", Count(host.Run("inv alice"), "3x game:flint"));
         }

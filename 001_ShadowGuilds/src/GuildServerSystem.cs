@@ -227,8 +227,10 @@ namespace ShadowGuilds
             {
                 SendGuildState(player);
                 if (guild != null)
+                {
                     BroadcastToGuild(guild.Id, $"{player.PlayerName} left the guild.");
-                if (guild != null) BroadcastToGuildRefresh(guild.Id);
+                    BroadcastToGuildRefresh(guild.Id);
+                }
             }
         }
 
@@ -242,8 +244,10 @@ namespace ShadowGuilds
                 // guild.
                 var guild = _manager.GetGuildByPlayer(player.PlayerUID);
                 if (guild != null)
+                {
                     BroadcastToGuild(guild.Id, msg);
-                if (guild != null) BroadcastToGuildRefresh(guild.Id);
+                    BroadcastToGuildRefresh(guild.Id);
+                }
 
                 var kicked = _sapi.World.PlayerByUid(pkt.TargetUid) as IServerPlayer;
                 if (kicked != null)
