@@ -116,6 +116,16 @@ namespace Tests
             Assert.Contains(Pops, host.Chat("alice"));
         }
 
+        [Fact]
+        public void ABubbleRemovedByLeavingOrDyingLeavesNoTimerOrHandlerBehind()
+        {
+            using var host = new TestHost(@"{ ""RespawnProtection"": { ""Enabled"": true, ""Settings"": { ""MaxProtectTime"": 2 } } }");
+            host.Run("join alice", "leave alice", "wait 1", "join alice", "wait 1.3");
+            Assert.Contains("may target alice: no", host.Run("target alice"));
+            host.Run("die alice", "respawn alice", "act alice Forward");
+            Assert.Equal("3", Count(host.Chat("alice"), Pops));
+        }
+
         // ---- scatter spawn ----
 
         [Fact]

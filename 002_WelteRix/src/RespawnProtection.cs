@@ -61,7 +61,7 @@ namespace WelteRix
             {
                 if (player2.player == player)
                 {
-                    DeactivateMagicBubble(player2);
+                    player2.PopBubble();
                     break;
                 }
             }
@@ -86,8 +86,8 @@ namespace WelteRix
         {
             this.rp = rp;
             this.player = player;
-            // Each protected player gets its own handler and timer; both are removed in PopBubble
-            // or on input, so the entry doesn't fire twice.
+            // Each protected player gets its own handler and timer; both are removed in PopBubble,
+            // so the entry doesn't fire twice.
             player.InWorldAction += this.Eyes;
             timeoutCallback = rp.parent.serverAPI.Event.RegisterCallback(
                 delegate (float someFloat) // what a mouthful
@@ -109,8 +109,9 @@ namespace WelteRix
                 PopBubble();
             }
         }
-        private void PopBubble()
+        internal void PopBubble()
         {
+            rp.parent.serverAPI.Event.UnregisterCallback(timeoutCallback);
             player.InWorldAction -= this.Eyes;
             rp.DeactivateMagicBubble(this);
         }
