@@ -4,12 +4,13 @@ using ProtoBuf;
 using Vintagestory.API.Common;
 using Vintagestory.API.Client;
 using Vintagestory.API.Server;
+using Vintagestory.Client;
 using Vintagestory.Server;
 
 namespace Vintagestory.API.Common
 {
     /// <summary>
-    /// A packet on its way: the name of its type and its protobuf bytes.
+    /// A packet on its way: its channel, the name of its type and its protobuf bytes.
     /// </summary>
     public record Packet(string Channel, string Type, byte[] Data);
 
@@ -115,9 +116,9 @@ namespace Vintagestory.API.Client
 
     public class ClientNetworkChannel : NetworkChannel, IClientNetworkChannel
     {
-        private readonly Vintagestory.Client.ClientMain client;
+        private readonly ClientMain client;
 
-        public ClientNetworkChannel(string name, Vintagestory.Client.ClientMain client) : base(name)
+        public ClientNetworkChannel(string name, ClientMain client) : base(name)
         {
             this.client = client;
         }

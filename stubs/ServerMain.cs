@@ -139,8 +139,9 @@ namespace Vintagestory.Server
                ?? throw new InvalidOperationException(name + " is not online.");
 
         /// <summary>
-        /// A player connects: a new player is created in the save game, placed at their spawn and
-        /// raises PlayerCreate; then their client starts, PlayerJoin and PlayerNowPlaying follow.
+        /// A player connects: one new to the save game is created in it, one new since the start
+        /// is placed at their spawn; then their client starts, and PlayerCreate (for a new player),
+        /// PlayerJoin and PlayerNowPlaying follow.
         /// </summary>
         public ServerPlayer Join(string name)
         {
@@ -148,10 +149,10 @@ namespace Vintagestory.Server
             string uid = "uid-" + name;
             bool created = !SaveGameData.Players.ContainsKey(uid);
             if (created) SaveGameData.Players[uid] = new Dictionary<string, string>();
-            bool placed = Players.TryGetValue(uid, out var player);
-            if (!placed) Players[uid] = player = new ServerPlayer(uid, name, SaveGameData.Players[uid]);
+            bool seen = Players.TryGetValue(uid, out var player);
+            if (!seen) Players[uid] = player = new ServerPlayer(uid, name, SaveGameData.Players[uid]);
             lock (online) online.Add(player);
-            if (!placed) player.Entity.Pos.SetPos(GetSpawnPosition(uid, false).XYZ);
+            if (!seen) player.Entity.Pos.SetPos(GetSpawnPosition(uid, false).XYZ);
             player.Client = new ClientMain(this, player);
             if (created) Event.PlayerCreate?.Invoke(player);
             Event.PlayerJoin?.Invoke(player);
