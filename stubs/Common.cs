@@ -115,7 +115,7 @@ namespace Vintagestory.API.Common
 
     public enum EnumEntityAction { Forward, Backward, Left, Right, Up, Down, Sprint, LeftMouseDown, RightMouseDown, Glide }
 
-    public enum EnumHandling { PassThrough, PreventDefault }
+    public enum EnumHandling { PassThrough }
 
     public delegate void EntityActionDelegate(EnumEntityAction action, bool on, ref EnumHandling handled);
 
