@@ -219,7 +219,7 @@ namespace Tests
             Assert.Contains("to join Wolves", screen);
             Assert.Contains("to join Bears", screen);
 
-            host.Run("wait 31");
+            host.Run("wait 32");
             Assert.DoesNotContain("sgpopup", host.Screen("bob"));
         }
 

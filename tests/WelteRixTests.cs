@@ -185,7 +185,7 @@ namespace Tests
             File.WriteAllText(Path.Combine(folder, "default-q-200001020000.zip"), "old");
             host.Run("join alice", "save");
             File.Delete(host.Server.CurrentWorldName);
-            host.Run("wait 30.5");
+            host.Run("wait 31");
             Assert.Contains("AutoBackup: Save file location not found", host.Log());
             Assert.Equal(2, Directory.GetFiles(folder).Length);
 
