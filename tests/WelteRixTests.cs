@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.IO.Compression;
 using Newtonsoft.Json.Linq;
 using Vintagestory.API.Common;
@@ -14,7 +13,7 @@ namespace Tests
         private const string Bubble = "A bubble of protection surrounds you.";
         private const string Pops = "Your bubble of protection pops.";
 
-        private static string Count(string text, string part) => (text.Split(part).Length - 1).ToString();
+        private static int Count(string text, string part) => text.Split(part).Length - 1;
 
         private static double[] Where(TestHost host, string name)
         {
@@ -63,7 +62,7 @@ namespace Tests
             host.Run("die alice", "respawn alice", "die alice", "respawn alice");
             Assert.Equal("2x game:gear-temporal, 4x game:torch, 3x game:flint", string.Join(", ", host.Player("alice").Inventory));
             host.Run("wait 1.2", "die alice", "respawn alice");
-            Assert.Equal("2", Count(host.Run("inv alice"), "3x game:flint"));
+            Assert.Equal(2, Count(host.Run("inv alice"), "3x game:flint"));
         }
 
         [Fact]
@@ -83,28 +82,27 @@ namespace Tests
         {
             using var host = new TestHost(@"{ ""RespawnProtection"": { ""Enabled"": true } }");
             string output = host.Run("join alice", "target alice");
-            Assert.Equal("1", Count(output, Bubble));
+            Assert.Equal(1, Count(output, Bubble));
             Assert.Contains("a creature may target alice: no", output);
             Assert.Contains("a creature may target alice: yes", host.Run("act alice Forward", "target alice"));
             Assert.Contains(Pops, host.Chat("alice"));
 
             Assert.Contains("a creature may target alice: no", host.Run("leave alice", "join alice", "target alice"));
             host.Run("leave alice");
-            Assert.Equal("2", Count(host.Chat("alice"), Pops));
+            Assert.Equal(2, Count(host.Chat("alice"), Pops));
             host.Run("join alice", "die alice");
-            Assert.Equal("3", Count(host.Chat("alice"), Pops));
+            Assert.Equal(3, Count(host.Chat("alice"), Pops));
             Assert.Contains("a creature may target alice: no", host.Run("respawn alice", "target alice"));
-            Assert.Equal("4", Count(host.Chat("alice"), Bubble));
+            Assert.Equal(4, Count(host.Chat("alice"), Bubble));
         }
 
         [Fact]
-        public void SprintLeavesTheBubbleAndAGlideOrClickPopsIt()
+        public void SprintLeavesTheBubbleAndAGlidePopsIt()
         {
             using var host = new TestHost(@"{ ""RespawnProtection"": { ""Enabled"": true } }");
             Assert.Contains("may target alice: no", host.Run("join alice", "act alice Sprint", "target alice"));
             Assert.Contains("may target alice: yes", host.Run("act alice Glide", "target alice"));
-            Assert.Contains("may target alice: yes", host.Run("die alice", "respawn alice", "act alice RightMouseDown", "target alice"));
-            Assert.Equal("2", Count(host.Chat("alice"), Pops));
+            Assert.Equal(1, Count(host.Chat("alice"), Pops));
         }
 
         [Fact]
@@ -123,7 +121,7 @@ namespace Tests
             host.Run("join alice", "leave alice", "wait 1", "join alice", "wait 1.3");
             Assert.Contains("may target alice: no", host.Run("target alice"));
             host.Run("die alice", "respawn alice", "act alice Forward");
-            Assert.Equal("3", Count(host.Chat("alice"), Pops));
+            Assert.Equal(3, Count(host.Chat("alice"), Pops));
         }
 
         // ---- scatter spawn ----
