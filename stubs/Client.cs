@@ -93,7 +93,6 @@ namespace Vintagestory.Client
         public void PressKey(GlKeys key)
         {
             foreach (var hotkey in hotkeys.Values.Where(h => h.Key == key).ToList()) hotkey.Handler?.Invoke(key);
-            Server.Deliver();
         }
 
         public void ShowChatMessage(string message) => player.SendMessage(0, message, EnumChatType.CommandSuccess);

@@ -28,6 +28,8 @@ namespace Vintagestory.Server
             var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             var output = new StringBuilder();
             if (words.Length > 0) output.Append(Execute(words[0], words.Skip(1).ToArray()));
+            // Packets that the command sent arrive before its output is shown.
+            Server.Deliver();
             return output.Append(NewLines()).ToString();
         }
 
@@ -47,10 +49,7 @@ namespace Vintagestory.Server
                     int x = int.Parse(args[1]), z = int.Parse(args[2]);
                     pos.SetPos((x + 0.5, Server.TerrainHeight(x, z) + 1, z + 0.5));
                     return "";
-                case "act":
-                    Server.OnlinePlayer(args[0]).Act(Enum.Parse<EnumEntityAction>(args[1], true));
-                    Server.Deliver();
-                    return "";
+                case "act": Server.OnlinePlayer(args[0]).Act(Enum.Parse<EnumEntityAction>(args[1], true)); return "";
                 case "where":
                     var p = Server.OnlinePlayer(args[0]).Entity.Pos;
                     return string.Format(CultureInfo.InvariantCulture, "{0} is at {1}, {2}, {3}\n", args[0], p.X, p.Y, p.Z);
@@ -80,7 +79,6 @@ namespace Vintagestory.Server
             var input = OpenComposers(name).Select(c => c.GetTextInput(inputKey)).FirstOrDefault(i => i != null)
                 ?? throw new InvalidOperationException($"{name} sees no input {inputKey}.");
             input.SetValue(text);
-            Server.Deliver();
         }
 
         /// <summary>
@@ -98,7 +96,6 @@ namespace Vintagestory.Server
                 ?? throw new InvalidOperationException($"{name} sees no button {label} #{nth}.");
             if (element.Kind == GuiElementKind.TitleBar) element.OnClose();
             else element.OnClick();
-            Server.Deliver();
         }
 
         /// <summary>

@@ -157,7 +157,6 @@ namespace Vintagestory.Server
             if (created) Event.PlayerCreate?.Invoke(player);
             Event.PlayerJoin?.Invoke(player);
             Event.PlayerNowPlaying?.Invoke(player);
-            Deliver();
             return player;
         }
 
@@ -168,7 +167,6 @@ namespace Vintagestory.Server
             player.Client.Dispose();
             player.Client = null;
             lock (online) online.Remove(player);
-            Deliver();
         }
 
         public void Die(string name)
@@ -176,7 +174,6 @@ namespace Vintagestory.Server
             var player = OnlinePlayer(name);
             player.Entity.Alive = false;
             Event.PlayerDeath?.Invoke(player, new DamageSource());
-            Deliver();
         }
 
         public void Respawn(string name)
@@ -185,7 +182,6 @@ namespace Vintagestory.Server
             player.Entity.Alive = true;
             player.Entity.Pos.SetPos(GetSpawnPosition(player.PlayerUID, false).XYZ);
             Event.PlayerRespawn?.Invoke(player);
-            Deliver();
         }
 
         public void BroadcastMessageToAllGroups(string message, EnumChatType type, string data)
@@ -313,7 +309,6 @@ namespace Vintagestory.Server
         {
             Save();
             Event.ServerResume?.Invoke();
-            Deliver();
         }
 
         /// <summary>
