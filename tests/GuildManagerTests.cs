@@ -95,6 +95,7 @@ namespace Tests
             var guild = Wolves("b");
             manager.ClaimChunk("a", 4, 4);
             Assert.StartsWith("You are the Founder.", manager.LeaveGuild("a").message);
+            Assert.Equal("You cannot change your own role.", manager.PromoteMember("a", "a", "A", GuildRoleLevel.Member).message);
 
             Assert.True(manager.PromoteMember("a", "b", "B", GuildRoleLevel.Founder).ok);
             Assert.Equal(GuildRoleLevel.Officer, guild.GetRole("a"));

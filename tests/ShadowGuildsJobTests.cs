@@ -239,6 +239,15 @@ namespace Tests
             host.Run("click alice Members");
             Assert.Contains("bob  —  Member", host.Screen("alice"));
             Assert.Contains("to join Wolves", host.Screen("carol"));
+
+            // An unreadable file is kept aside, not overwritten by the next save.
+            string file = Path.Combine(host.Dir, "shadowguilds.json");
+            host.Run("quit");
+            File.WriteAllText(file, "{ \"Guilds\": ");
+            host.Start();
+            host.Run("join bob");
+            host.CreateGuild("bob", "Bears", "brs");
+            Assert.Equal("{ \"Guilds\": ", File.ReadAllText(file + ".bak"));
         }
 
         [Fact]

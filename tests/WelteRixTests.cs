@@ -196,5 +196,16 @@ namespace Tests
             using var zip = ZipFile.OpenRead(Path.Combine(folder, zips[1]));
             Assert.Equal("default.vcdbs", zip.Entries.Single().Name);
         }
+
+        [Fact]
+        public void BackupThatFailsIsNotRetriedEachSecond()
+        {
+            using var host = new TestHost(@"{ ""AutoBackup"": { ""Enabled"": true, ""Settings"": { ""QuickBackupTime"": 1 } } }");
+            // The zip names of the minutes the backup can fall in are already taken.
+            foreach (int seconds in new[] { 50, 70, 90 })
+                File.WriteAllText(Path.Combine(host.Dir, "ServerUtilitiesBackups", $"default-q-{DateTime.UtcNow.AddSeconds(seconds):yyyyMMddHHmm}.zip"), "taken");
+            host.Run("join alice", "wait 31", "save", "wait 34");
+            Assert.Equal(1, Count(host.Log(), "AutoBackup: Compressing save file"));
+        }
     }
 }

@@ -120,6 +120,11 @@ namespace ShadowGuilds
             // Stored under "main" because the chat Send button looks the composer up by that key
             // to clear its input.
             Composers["main"] = composer.Compose(true);
+            // The rebuilt boxes start empty, so they are given back the text kept in the fields.
+            Composers["main"].GetTextInput("newguildname")?.SetValue(_newGuildName, false);
+            Composers["main"].GetTextInput("newguildtag")?.SetValue(_newGuildTag, false);
+            Composers["main"].GetTextInput("invitename")?.SetValue(_invitePlayerName, false);
+            Composers["main"].GetTextInput("chatinput")?.SetValue(_chatMsg, false);
         }
 
         // -----------------------------------------------------------------
@@ -217,6 +222,8 @@ namespace ShadowGuilds
         // TAB: Members
         private void ComposeMembersTab(GuiComposer c, double pad, double y, double w, double h)
         {
+            // A row starts only where it still ends inside the content area, which starts at y.
+            double bottom = y + h - 20;
             if (_sys.MyGuild == null)
             {
                 c.AddStaticText("You are not in a guild.", CairoFont.WhiteSmallText(),
@@ -296,7 +303,7 @@ namespace ShadowGuilds
 
                 y += 26;
                 // No scrolling: rows past the bottom of the content area are left out.
-                if (y > pad + h - 20) { break; } // clip rendering
+                if (y > bottom) { break; } // clip rendering
             }
         }
 
@@ -304,6 +311,8 @@ namespace ShadowGuilds
         // TAB: Claims
         private void ComposeClaimsTab(GuiComposer c, double pad, double y, double w, double h)
         {
+            // A row starts only where it still ends inside the content area, which starts at y.
+            double bottom = y + h - 20;
             if (_sys.MyGuild == null)
             {
                 c.AddStaticText("You are not in a guild.", CairoFont.WhiteSmallText(),
@@ -357,7 +366,7 @@ namespace ShadowGuilds
                 c.AddStaticText($"  Chunk ({claim.ChunkX}, {claim.ChunkZ})", CairoFont.WhiteSmallText(),
                     ElementBounds.Fixed(pad, y, w - pad * 2, 20));
                 y += 22;
-                if (y > pad + h - 20) break;
+                if (y > bottom) break;
             }
 
             // Drawn at the y left after the loop, which with no claims is the first row.
@@ -371,6 +380,8 @@ namespace ShadowGuilds
         // TAB: Invites
         private void ComposeInvitesTab(GuiComposer c, double pad, double y, double w, double h)
         {
+            // A row starts only where it still ends inside the content area, which starts at y.
+            double bottom = y + h - 20;
             var invites = _sys.MyInvites;
             if (invites == null || invites.Count == 0)
             {
@@ -396,7 +407,7 @@ namespace ShadowGuilds
                     ElementBounds.Fixed(w - pad - 80, y - 2, 70, 22));
 
                 y += 30;
-                if (y > pad + h - 20) break;
+                if (y > bottom) break;
             }
         }
 

@@ -83,7 +83,7 @@ namespace ShadowGuilds
                 double w = 280;
                 double h = 72;
                 double screenW = 900;
-                double x = screenW;
+                double x = screenW - w;
                 // Example: the second popup (i = 1) sits at y = 100 + 80 = 180.
                 double y = 100 + i * (h + 8);
 

@@ -41,7 +41,13 @@ namespace ShadowGuilds
                     // JSON "null" gives back null, and the fallback then starts an empty database.
                     _db = JsonConvert.DeserializeObject<GuildDatabase>(json) ?? new GuildDatabase();
                 }
-                catch { _db = new GuildDatabase(); }
+                catch (Exception ex)
+                {
+                    _sapi?.Logger.Error($"[ShadowGuilds] Load failed: {ex.Message}");
+                    // The unreadable file is moved aside, so the next save does not overwrite it.
+                    File.Move(_dbPath, _dbPath + ".bak", true);
+                    _db = new GuildDatabase();
+                }
             }
             else
             {
@@ -197,6 +203,7 @@ namespace ShadowGuilds
 
         public (bool success, string message, Guild guild) AcceptInvite(string playerUid, string playerName, int guildId)
         {
+            if (GetGuildByPlayer(playerUid) != null) return (false, "You are already in a guild.", null);
             if (!_db.PlayerInvites.TryGetValue(playerUid, out var invites))
                 return (false, "No pending invites.", null);
 

@@ -53,6 +53,8 @@ namespace ShadowGuilds
                 catch (Exception ex)
                 {
                     _sapi.Logger.Error("[ShadowGuilds] Failed to load data: {0}", ex.Message);
+                    // The unreadable file is moved aside, so the next save does not overwrite it.
+                    File.Move(_dataPath, _dataPath + ".bak", true);
                 }
             }
         }
@@ -329,6 +331,9 @@ namespace ShadowGuilds
                     return (false, "Only the Founder can change roles.");
                 if (!guild.Members.TryGetValue(targetUid, out var target))
                     return (false, $"{targetName} is not in your guild.");
+                // The Founder cannot step down to another rank, or the guild would have no Founder.
+                if (targetUid == promoterUid && newRole != GuildRoleLevel.Founder)
+                    return (false, "You cannot change your own role.");
 
                 // Founder handover demotes the promoter before the target is set. If the target is
                 // the promoter, the next line restores Founder, so the guild still has one.

@@ -273,8 +273,7 @@ namespace WelteRix
 
         /// <summary>
         /// Polled every 1000 ms, so a requested backup starts within about a second. The flag is
-        /// cleared only after DoBackup returns; an exception in DoBackup leaves it set and the next
-        /// tick retries.
+        /// cleared when it is read, so a DoBackup that throws is not retried on the next tick.
         /// </summary>
         public void OnSeparateThreadTick()
         {
@@ -282,6 +281,7 @@ namespace WelteRix
             lock (checkLock)
             {
                 shouldbackup = triggerBackup;
+                triggerBackup = false;
             }
             if (shouldbackup)
             {
