@@ -90,13 +90,11 @@ namespace ShadowGuilds
                 var bounds = ElementBounds.Fixed(x, y, w, h);
 
                 int gid = popup.GuildId;
-                string inviter = popup.InviterName;
-                string guildName = popup.GuildName;
 
                 Composers[key] = capi.Gui
                     .CreateCompo(key, bounds)
                     .AddShadedDialogBG(ElementBounds.Fill, true, 5.0, 0.75f)
-                    .AddDynamicText(inviter + " invited you\nto join " + guildName,
+                    .AddDynamicText(popup.InviterName + " invited you\nto join " + popup.GuildName,
                         CairoFont.WhiteSmallText(),
                         ElementBounds.Fixed(8, 6, w - 16, 34), key + "txt")
                     .AddSmallButton("Accept", () =>

@@ -309,7 +309,7 @@ namespace ShadowGuilds
                 // Ranks compare by their enum numbers, so a kick needs the target's number
                 // strictly below the kicker's; equal ranks cannot kick each other, and the Founder
                 // is guarded only if Founder has the highest number.
-                if ((int)guild.GetRole(targetUid) >= (int)guild.GetRole(kickerUid))
+                if (guild.GetRole(targetUid) >= guild.GetRole(kickerUid))
                     return (false, "You can only kick members with lower rank than yours.");
 
                 guild.Members.Remove(targetUid);

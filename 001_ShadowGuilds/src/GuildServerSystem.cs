@@ -264,7 +264,7 @@ namespace ShadowGuilds
         {
             // Clamps the requested role to 0..1, so only Member or Officer is passed on whatever
             // the client sends.
-            var newLevel = (GuildRoleLevel)Math.Min(Math.Max(pkt.NewRole, 0), 1);
+            var newLevel = (GuildRoleLevel)Math.Min(Math.Max(pkt.NewRole, (int)GuildRoleLevel.Member), (int)GuildRoleLevel.Officer);
             var (success, msg) = _manager.PromoteMember(player.PlayerUID, pkt.TargetUid, pkt.TargetName, newLevel);
             Reply(player, msg, !success);
             if (success)
