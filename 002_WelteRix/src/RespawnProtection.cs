@@ -36,9 +36,9 @@ namespace WelteRix
         internal void ActivateMagicBubble(IServerPlayer player)
         {
             bool alreadyProtected = false;
-            foreach (WatchedPlayer player2 in watchedPlayers)
+            foreach (WatchedPlayer watchedPlayer in watchedPlayers)
             {
-                if (player2.player == player)
+                if (watchedPlayer.player == player)
                 {
                     alreadyProtected = true;
                     break;
@@ -57,22 +57,22 @@ namespace WelteRix
         {
             // Breaks right after removing, since DeactivateMagicBubble changes the list while
             // foreach is walking it.
-            foreach (WatchedPlayer player2 in watchedPlayers)
+            foreach (WatchedPlayer watchedPlayer in watchedPlayers)
             {
-                if (player2.player == player)
+                if (watchedPlayer.player == player)
                 {
-                    player2.PopBubble();
+                    watchedPlayer.PopBubble();
                     break;
                 }
             }
         }
 
-        internal void DeactivateMagicBubble(WatchedPlayer player)
+        internal void DeactivateMagicBubble(WatchedPlayer watchedPlayer)
         {
-            player.player.SetModData("PeldeDex-RP-ProtectionBubble", false);
-            watchedPlayers.Remove(player);
-            player.player.SendMessage(GlobalConstants.GeneralChatGroup, "Your bubble of protection pops.", EnumChatType.CommandSuccess);
-            parent.Mod.Logger.VerboseDebug(String.Format("RespawnProtection: Removing {0} from watch list, watching {1} players.", player.player.PlayerName, watchedPlayers.Count));
+            watchedPlayer.player.SetModData("PeldeDex-RP-ProtectionBubble", false);
+            watchedPlayers.Remove(watchedPlayer);
+            watchedPlayer.player.SendMessage(GlobalConstants.GeneralChatGroup, "Your bubble of protection pops.", EnumChatType.CommandSuccess);
+            parent.Mod.Logger.VerboseDebug(String.Format("RespawnProtection: Removing {0} from watch list, watching {1} players.", watchedPlayer.player.PlayerName, watchedPlayers.Count));
         }
     }
 

@@ -88,8 +88,8 @@ namespace WelteRix
                 int totalLatitude = maxSouLat - maxNorLat;
                 rows = totalLatitude / disBetweenSpawns;
                 rows++;
-                int remainder2 = totalLatitude % disBetweenSpawns;
-                offset = maxNorLat + (remainder2 / 2);
+                int remainder = totalLatitude % disBetweenSpawns;
+                offset = maxNorLat + (remainder / 2);
                 parent.Mod.Logger.VerboseDebug(String.Format("ScatterSpawn: Spawn Grid created with {0} rows, {1} offset.", rows, offset));
 
                 unusedSP = new List<int>();
@@ -108,8 +108,8 @@ namespace WelteRix
             newSpawn.z = (int)parent.serverAPI.World.DefaultSpawnPosition.Z;
             if (spawnAssignType == SpawnAssignType.Random)
             {
-                int totalUsedSP = unusedSP.Count;
-                int randomSpawnPoint = parent.serverAPI.World.Rand.Next(totalUsedSP);
+                int totalUnusedSP = unusedSP.Count;
+                int randomSpawnPoint = parent.serverAPI.World.Rand.Next(totalUnusedSP);
                 int usedSPValue = unusedSP[randomSpawnPoint];
                 if (usedSPValue / rows == 0)
                 {
@@ -188,7 +188,7 @@ namespace WelteRix
                             newSpawn.y = surfacePosY;
                             player.SetModData("PeldeDex-SS-CustomSpawn", newSpawn);
                             parent.Mod.Logger.VerboseDebug(String.Format("ScatterSpawn: Assigned {0} custom spawn of ({1}, {2}, {3}), teleporting player to it.", player.PlayerName, newSpawn.x, newSpawn.y, newSpawn.z));
-                            player.Entity.TeleportToDouble((double)newSpawn.x + 0.5, (double)((int)newSpawn.y + 1), (double)newSpawn.z + 0.5);
+                            player.Entity.TeleportToDouble(newSpawn.x + 0.5, (int)newSpawn.y + 1, newSpawn.z + 0.5);
                         }
                         else
                         {

@@ -22,7 +22,7 @@ namespace WelteRix
         private ScatterSpawn? ss;
         public bool abEnabled;
         private AutoBackup? ab;
-        public override bool ShouldLoad(EnumAppSide forSide) => forSide.IsServer() ? true : false;
+        public override bool ShouldLoad(EnumAppSide forSide) => forSide.IsServer();
 
         public override void StartServerSide(ICoreServerAPI api)
         {
